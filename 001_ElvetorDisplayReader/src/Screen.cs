@@ -100,7 +100,7 @@ namespace Elvetor.DisplayReader
 					displayNameMessageBox = null;
 				}
 
-				displayNameMessageBox = new MessageBox(Window, value, Color.White, 72, MessageBox.BackgroundType.PanelBackColour, TimeSpan.FromSeconds(10), null, null, false);
+				displayNameMessageBox = new MessageBox(Window, value, Color.White, 72, MessageBox.BackgroundType.Solid, TimeSpan.FromSeconds(10), null, null, false);
 				// The name stays up until at least one report set is loaded, even after its
 				// ten-second timeout.
 				displayNameMessageBox.TimeoutCondition += () => ReportPageSets != null && ReportPageSets.Any();
@@ -166,7 +166,7 @@ namespace Elvetor.DisplayReader
 
 				// The status box is placed against the right edge, so it must be created before
 				// its width is known.
-				statusMessageBox = new MessageBox(Window, value, StatusColour, 50, MessageBox.BackgroundType.PanelBackColour, null, null, new Size(30, 30), false);
+				statusMessageBox = new MessageBox(Window, value, StatusColour, 50, MessageBox.BackgroundType.Solid, null, null, new Size(30, 30), false);
 				statusMessageBox.Location = new Point
 				{
 					X = Window.Width - statusMessageBox.Width - 50,
@@ -266,7 +266,7 @@ namespace Elvetor.DisplayReader
 				versionMessageBox = null;
 			}
 
-			versionMessageBox = new MessageBox(Window, "Elvetor Display Reader v" + version, Color.White, 15, MessageBox.BackgroundType.TransparentBackground, TimeSpan.FromSeconds(10), null, new Size(0, 0), false);
+			versionMessageBox = new MessageBox(Window, "Elvetor Display Reader v" + version, Color.White, 15, MessageBox.BackgroundType.None, TimeSpan.FromSeconds(10), null, new Size(0, 0), false);
 			versionMessageBox.Location = new Point(25, 25);
 			versionMessageBox.TimeoutCondition += () => ReportPageSets != null && ReportPageSets.Any();
 

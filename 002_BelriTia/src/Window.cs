@@ -53,6 +53,8 @@ namespace BelriTia
 
         public bool RendererFaulted { get; set; }
 
+        public bool IsValid => window != IntPtr.Zero && renderer != IntPtr.Zero;
+
         public Window(string title, int displayIndex)
         {
             this.displayIndex = displayIndex;

@@ -38,7 +38,7 @@ namespace Elvetor.DisplayReader.WebAPI
             }
         }
 
-        public async Task<(string contentType, byte[] data)> GetReaderScreenOutput(int screenIndex, int imageIndex = 0)
+        public async Task<(string mediaType, byte[] content)> GetReaderScreenOutput(int screenIndex, int imageIndex = 0)
         {
             var headerValues = GetConfiguredHeaderValues();
 
