@@ -30,15 +30,24 @@ namespace Elvetor.DisplayReader.Tests
 		}
 
 		[Fact]
-		public void ReaderConfiguration_ADisplayWithoutAnEntryIsReported()
+		public void ReaderConfiguration_ADisplayWithoutAnEntryIsReportedAndAChangedReportListIsFetched()
 		{
-			using var run = new ReaderRun();
+			using var run = new ReaderRun("screen0-0.png");
+			foreach (var copy in new[] { "screen0-1.png", "screen0-2.png" })
+				File.Copy(Path.Combine(run.ServiceFolder, "screen0-0.png"), Path.Combine(run.ServiceFolder, copy));
+			run.ConfigRefreshMinutes = 0;
 			run.WriteReader(Screen(1, Report(0)));
 			run.StartService();
 			run.StartProgram();
 
 			run.WaitForLog("Reader configuration updated");
 			run.WaitForLog("Display is not setup for reader [ScreenNumber:1]");
+
+			run.WriteReader(Screen(0, Report(0), Report(1)));
+			run.WaitFor(() => File.Exists(run.OutputFile("Screen1-1.bmp")), "the two reports");
+			run.WriteReader(Screen(0, Report(2)));
+			run.WaitFor(() => File.Exists(run.OutputFile("Screen1-2.bmp")), "the shorter report list");
+			Assert.DoesNotContain("Handling screen refresh", run.Log);
 		}
 
 		[Fact]
@@ -62,8 +71,11 @@ namespace Elvetor.DisplayReader.Tests
 		[Fact]
 		public void Refresh_AReportChangedAtTheServiceIsShownAfterItsRefreshMinutes()
 		{
+			// Behind a report that fails, with the configuration read again meanwhile.
 			using var run = new ReaderRun("screen0-0.png");
-			run.WriteReader(Screen(0, Report(0, refreshMinutes: 1)));
+			File.WriteAllText(Path.Combine(run.ServiceFolder, "screen0-5.txt"), "not a report");
+			run.ConfigRefreshMinutes = 0;
+			run.WriteReader(Screen(0, Report(5), Report(0, refreshMinutes: 1)));
 			run.StartService();
 			run.StartProgram();
 			run.WaitFor(() => ImageSize(run.OutputFile("Screen1-0.bmp")).Width == 1000, "the first fetch");
@@ -102,15 +114,18 @@ namespace Elvetor.DisplayReader.Tests
 		}
 
 		[Fact]
-		public void Errors_AReportOfAnUnknownMediaTypeIsReported()
+		public void Errors_AReportOfAnUnknownMediaTypeOrUndecodableImageIsReportedAndTheOthersShown()
 		{
-			using var run = new ReaderRun();
-			run.WriteReader(Screen(0, Report(0)));
-			File.WriteAllText(Path.Combine(run.ServiceFolder, "screen0-0.txt"), "not a report");
+			using var run = new ReaderRun("screen0-0.png");
+			run.WriteReader(Screen(0, Report(1), Report(2), Report(0)));
+			File.WriteAllText(Path.Combine(run.ServiceFolder, "screen0-1.txt"), "not a report");
+			File.WriteAllText(Path.Combine(run.ServiceFolder, "screen0-2.png"), "not an image");
 			run.StartService();
 			run.StartProgram();
 
 			run.WaitForLog("Loading content [MediaType:application/octet-stream]");
+			run.WaitForLog("Processing screen output");
+			run.WaitFor(() => File.Exists(run.OutputFile("Screen1-0.bmp")), "the report after them");
 		}
 
 		[Fact]

@@ -35,6 +35,8 @@ namespace Elvetor.DisplayReader.Tests
 
 		public string ProgramFolder => Path.Combine(Folder, "program");
 
+		public int ConfigRefreshMinutes { get; set; } = 5;
+
 		public string Log => File.Exists(Path.Combine(Folder, "reader.log")) ? File.ReadAllText(Path.Combine(Folder, "reader.log")) : "";
 
 		/// <summary>
@@ -55,7 +57,7 @@ namespace Elvetor.DisplayReader.Tests
 
 		public void WriteReader(params Models.Screen[] screens)
 		{
-			var reader = new Reader { name = "Test reader", configRefreshMinutes = 5, screens = screens.ToList() };
+			var reader = new Reader { name = "Test reader", configRefreshMinutes = ConfigRefreshMinutes, screens = screens.ToList() };
 			File.WriteAllText(Path.Combine(ServiceFolder, "reader.json"), JsonConvert.SerializeObject(reader));
 		}
 

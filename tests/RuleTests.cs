@@ -97,6 +97,9 @@ namespace Elvetor.DisplayReader.Tests
 			Directory.CreateDirectory(output);
 			File.WriteAllText(Path.Combine(output, "PdfTest-12.png"), "");
 			File.WriteAllText(Path.Combine(output, "PdfTest-12.bmp"), "");
+			// A page of another report whose name starts with this one's.
+			File.WriteAllText(Path.Combine(output, "PdfTest0-1.png"), "");
+			File.WriteAllText(Path.Combine(output, "PdfTest0-1.bmp"), "");
 			// A page wider in shape than the window, a taller one, then small pages each of its own width.
 			WritePdf(Path.Combine(output, "PdfTest.pdf"), new[] { new Size(1600, 400), new Size(400, 1000) }.Concat(Enumerable.Range(3, 9).Select(page => new Size(100 + 10 * page, 100))).ToArray());
 
@@ -109,6 +112,8 @@ namespace Elvetor.DisplayReader.Tests
 				Assert.Equal(ReaderRun.ImageSize(Path.Combine(output, $"PdfTest-{page:D2}.png")), ReaderRun.ImageSize(pages[page - 1].FullName));
 			Assert.False(File.Exists(Path.Combine(output, "PdfTest-12.png")));
 			Assert.False(File.Exists(Path.Combine(output, "PdfTest-12.bmp")));
+			Assert.True(File.Exists(Path.Combine(output, "PdfTest0-1.png")));
+			Assert.True(File.Exists(Path.Combine(output, "PdfTest0-1.bmp")));
 		}
 
 		[Fact]
@@ -117,6 +122,8 @@ namespace Elvetor.DisplayReader.Tests
 			using var window = new Window("Tests", 0);
 			var files = WriteBitmaps("a.bmp", "b.bmp", "c.bmp");
 			var cache = new ScreenBitmapCache(window, 2);
+			// A page whose file failed to load is evicted like the others.
+			var missing = cache.GetBitmap(new FileInfo(files[0] + ".missing"));
 
 			var oldest = cache.GetBitmap(new FileInfo(files[0]));
 			window.Elements.Add(oldest);
@@ -124,6 +131,7 @@ namespace Elvetor.DisplayReader.Tests
 
 			cache.GetBitmap(new FileInfo(files[1]));
 			cache.GetBitmap(new FileInfo(files[2]));
+			Assert.True(missing.IsDisposed);
 			Assert.True(oldest.IsDisposed);
 			Assert.DoesNotContain(oldest, window.Elements);
 		}

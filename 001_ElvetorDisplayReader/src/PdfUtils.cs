@@ -32,7 +32,7 @@ namespace Elvetor.DisplayReader
             // after pdftoppm finds only this run's pages.
             foreach (var file in new DirectoryInfo(Path.Combine(Utils.ApplicationPath, "Output")).EnumerateFiles())
             {
-                if (file.Name.StartsWith(pdfName) && file.Extension == ".png")
+                if (file.Name.StartsWith(pdfName + "-") && file.Extension == ".png")
                 {
                     pngFilepaths.Add(file);
                 }
@@ -65,7 +65,7 @@ namespace Elvetor.DisplayReader
 
             foreach (var file in new DirectoryInfo(Path.Combine(Utils.ApplicationPath, "Output")).EnumerateFiles())
             {
-                if (file.Name.StartsWith(pdfName) && file.Extension == ".png")
+                if (file.Name.StartsWith(pdfName + "-") && file.Extension == ".png")
                 {
                     pngFilepaths.Add(file);
                 }

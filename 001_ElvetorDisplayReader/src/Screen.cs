@@ -40,6 +40,8 @@ namespace Elvetor.DisplayReader
 
 		private DiagnosticsInfoPanel diagnosticsInfoPanel;
 
+		private Application.StatusUpdatedEventHandler statusUpdatedHandler;
+
 		private bool updateFailed;
 		private bool isDisposed;
 
@@ -50,6 +52,8 @@ namespace Elvetor.DisplayReader
 			get { return screenInfo; }
 			set
 			{
+				var reportCount = screenInfo?.reports?.Count;
+
 				// This logs the count of the previous screen info, since the field is assigned on
 				// the next line.
 				if (log.IsDebugEnabled) log.Debug(String.Format("Setting screen info [ReportCount:{0}]", screenInfo?.reports?.Count));
@@ -58,9 +62,14 @@ namespace Elvetor.DisplayReader
 				if (screenInfo?.reports != null)
 				{
 					// One refresh stopwatch per report, indexed like screenInfo.reports, so Update
-					// can look them up by array position.
-					refreshStopwatches = new RefreshStopwatches(screenInfo.reports.Count);
-					refreshStopwatches.StartAll();
+					// can look them up by array position. A configuration read again with as many
+					// reports keeps them running; another count fetches every report again.
+					if (screenInfo.reports.Count != reportCount)
+					{
+						refreshStopwatches = new RefreshStopwatches(screenInfo.reports.Count);
+						refreshStopwatches.StartAll();
+						refreshOnNextUpdate = true;
+					}
 				}
 				else
 				{
@@ -103,7 +112,7 @@ namespace Elvetor.DisplayReader
 				displayNameMessageBox = new MessageBox(Window, value, Color.White, 72, MessageBox.BackgroundType.Solid, TimeSpan.FromSeconds(10), null, null, false);
 				// The name stays up until at least one report set is loaded, even after its
 				// ten-second timeout.
-				displayNameMessageBox.TimeoutCondition += () => ReportPageSets != null && ReportPageSets.Any();
+				displayNameMessageBox.TimeoutCondition += () => ReportPageSets != null && ReportPageSets.Any(set => set != null);
 
 				Window.Elements.Add(displayNameMessageBox);
 				Window.Invalidate();
@@ -128,10 +137,11 @@ namespace Elvetor.DisplayReader
 				}
 
 				reportPageSets = value;
+				currentReportArrayIndex = 0;
 				// Assumes a non-null array; an empty one leaves the screen blank but still
 				// restarts the timers.
 				if (reportPageSets.Any())
-					reportPageSets.First().DisplayNextReportPage();
+					reportPageSets.First()?.DisplayNextReportPage();
 				// Restarting both timers gives the first report its full display time from the
 				// moment the sets arrive.
 				reportAdvanceStopwatch.Restart();
@@ -210,7 +220,7 @@ namespace Elvetor.DisplayReader
 
 			// Refresh timers pause while disconnected, so a report that is due never fires into a
 			// dead connection and its interval resumes when the connection returns.
-			Application.StatusUpdated += (status, colour) =>
+			Application.StatusUpdated += statusUpdatedHandler = (status, colour) =>
 			{
 				if (refreshStopwatches == null)
 					return;
@@ -234,6 +244,8 @@ namespace Elvetor.DisplayReader
 		{
 			if (isDisposed)
 				return;
+
+			Application.StatusUpdated -= statusUpdatedHandler;
 
 			if (reportPageSets != null)
 			{
@@ -268,7 +280,7 @@ namespace Elvetor.DisplayReader
 
 			versionMessageBox = new MessageBox(Window, "Elvetor Display Reader v" + version, Color.White, 15, MessageBox.BackgroundType.None, TimeSpan.FromSeconds(10), null, new Size(0, 0), false);
 			versionMessageBox.Location = new Point(25, 25);
-			versionMessageBox.TimeoutCondition += () => ReportPageSets != null && ReportPageSets.Any();
+			versionMessageBox.TimeoutCondition += () => ReportPageSets != null && ReportPageSets.Any(set => set != null);
 
 			Window.Elements.Add(versionMessageBox);
 			Window.Invalidate();
@@ -377,13 +389,25 @@ namespace Elvetor.DisplayReader
 
 				var reportArrayIndex = 0;
 
-				// Reports are fetched one after another. A failed report is skipped, so page-set
-				// positions can drift from report positions.
+				// Reports are fetched one after another. A failed report keeps its position with a
+				// null set, so page-set positions stay report positions.
 				foreach (Models.Report report in ScreenInfo.reports)
 				{
-					var screenOutput = await TryQueryScreenReportOutput(report.reportIndex, reportArrayIndex++);
+					ScreenReportOutput screenOutput = null;
+					try
+					{
+						screenOutput = await TryQueryScreenReportOutput(report.reportIndex, reportArrayIndex++);
+					}
+					catch (Exception ex)
+					{
+						Application.HandleException(log, "Processing screen output", ex);
+					}
+
 					if (screenOutput?.Filepaths == null || screenOutput.Filepaths.Length == 0)
+					{
+						reportPageSets.Add(null);
 						continue;
+					}
 
 					reportPageSets.Add(new ReportPageSet(bitmapCache, screenOutput.Filepaths.Select(filepath => new FileInfo(filepath)).ToArray()));
 				}
@@ -432,7 +456,7 @@ namespace Elvetor.DisplayReader
 							{
 								if (Application.Connected)
 								{
-									var report = ScreenInfo?.reports?[index];
+									var report = ScreenInfo?.reports?.ElementAtOrDefault(index);
 									// The report's refresh interval is compared in minutes against
 									// its own stopwatch. With refreshMinutes 5, a refresh fires
 									// once just over 5 minutes have passed.
@@ -527,7 +551,7 @@ namespace Elvetor.DisplayReader
 							currentReportArrayIndex = 0;
 
 						foreach (var reportImageSet in reportPageSets)
-							reportImageSet.HideReportPages();
+							reportImageSet?.HideReportPages();
 
 						var arrayItem = ReportPageSets[currentReportArrayIndex];
 						arrayItem?.DisplayNextReportPage();
@@ -536,7 +560,7 @@ namespace Elvetor.DisplayReader
 					{
 						if (log.IsDebugEnabled) log.Debug("Advancing to next report page in sequence");
 						reportPageAdvanceStopwatch.Restart();
-						ReportPageSets[currentReportArrayIndex].DisplayNextReportPage();
+						ReportPageSets[currentReportArrayIndex]?.DisplayNextReportPage();
 					}
 				}
 			}

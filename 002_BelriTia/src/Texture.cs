@@ -105,7 +105,7 @@ namespace BelriTia
             }
 
             // Disposes the surface it was given, including one passed in by Text.
-            surface.Dispose();
+            surface?.Dispose();
             surface = null;
 
             isDisposed = true;
