@@ -89,9 +89,9 @@ namespace Elvetor.DisplayReader
 
                 bitmapFiles.Add(bitmapFilepath);
 
-                using (var engineeringStream = File.OpenRead(pngFilepath.FullName))
+                using (var pngStream = File.OpenRead(pngFilepath.FullName))
                 {
-                    var tempBitmap = new System.Drawing.Bitmap(engineeringStream);
+                    var tempBitmap = new System.Drawing.Bitmap(pngStream);
 
                     var pdfAspectRatio = (double)tempBitmap.Width / tempBitmap.Height;
                     var screenAspectRatio = (double)window.Width / window.Height;

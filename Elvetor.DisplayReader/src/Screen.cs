@@ -209,7 +209,7 @@ namespace Elvetor.DisplayReader
 			// If the setting is missing or not a number, the cache holds ten pages.
 			if (!Int32.TryParse(ConfigurationManager.AppSettings["ScreenMaximumInMemoryReportPages"], out var maximumInMemoryReportPages))
 			{
-				log.Debug("Invalid app setting [Key:ScreenMaximumInMemoryReportImages]");
+				log.Debug("Invalid app setting [Key:ScreenMaximumInMemoryReportPages]");
 				maximumInMemoryReportPages = 10;
 			}
 
