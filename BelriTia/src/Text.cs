@@ -30,7 +30,7 @@ namespace BelriTia
         {
             get 
             {
-                return Color.FromArgb((int)colour.a, colour.r, colour.g, colour.b);
+                return Color.FromArgb(colour.a, colour.r, colour.g, colour.b);
             }
             set 
             {

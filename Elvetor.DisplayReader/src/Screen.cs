@@ -494,12 +494,11 @@ namespace Elvetor.DisplayReader
 
 													reportPageSets[screenOutput.ReportArrayIndex] = new ReportPageSet(bitmapCache, screenOutput.Filepaths.Select(filepath => new FileInfo(filepath)).ToArray());
 
-													var reportImageSet = reportPageSets[screenOutput.ReportArrayIndex];
 													// Only the report being shown is redrawn at once;
 													// the others are drawn when the rotation reaches
 													// them.
 													if (screenOutput.ReportArrayIndex == currentReportArrayIndex)
-														reportImageSet.DisplayNextReportPage();
+														reportPageSets[screenOutput.ReportArrayIndex].DisplayNextReportPage();
 
 													if (Window.Elements.Any(e => e is MessageBox))
 													{
@@ -553,8 +552,7 @@ namespace Elvetor.DisplayReader
 						foreach (var reportImageSet in reportPageSets)
 							reportImageSet?.HideReportPages();
 
-						var arrayItem = ReportPageSets[currentReportArrayIndex];
-						arrayItem?.DisplayNextReportPage();
+						ReportPageSets[currentReportArrayIndex]?.DisplayNextReportPage();
 					}
 					else if (reportPageAdvanceStopwatch.Elapsed.TotalSeconds > CurrentReport.pageDisplaySeconds)
 					{

@@ -99,9 +99,7 @@ namespace Elvetor.DisplayReader.WebAPI
 
         private Dictionary<string, string> GetConfiguredHeaderValues()
         {
-            var headers = new Dictionary<string, string>() { };
-
-            return headers;
+            return new Dictionary<string, string>();
         }
 
         /// <summary>
